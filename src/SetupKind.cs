@@ -1,0 +1,9 @@
+using System.Windows.Forms;
+
+namespace HullCFD
+{
+    /// <summary>
+    /// Install state found on the machine; Unknown means the version was unreadable.
+    /// </summary>
+    enum SetupKind { Fresh, Earlier, Repair, Update, Incomplete, Newer, Unknown };
+}
