@@ -22,7 +22,7 @@ namespace HullCFD {
    System.Version normal = NormalVersion(version);
    // Newer is checked before the phase, so a newer engine that is not ready still reports Newer.
    // An unparsable version gives Unknown only when the phase is ready.
-   if (engine == null) result.Kind = earlier ? SetupKind.Earlier : SetupKind.NotInstalled;
+   if (engine == null) result.Kind = earlier ? SetupKind.Earlier : SetupKind.Fresh;
    else if (normal != null && normal > NormalVersion("1.0.17")) result.Kind = SetupKind.Newer;
    else if (engine.Phase != "ready") result.Kind = SetupKind.Incomplete;
    else if (normal == null) result.Kind = SetupKind.Unknown;
