@@ -57,14 +57,19 @@ namespace HullCFD {
         }
         internal static long RequiredSpace() {
             EngineRecord r = File.Exists(RecordPath) ? Read() : null;
-            return (r != null && Registrations().Any(x => Same(x.Id, r.RegistryId)) ? 4L : 12L) << 30;
+            return (r != null && Registered(r) ? 4L : 12L) << 30;
         }
         internal static void VerifySpace() {
             long free = new DriveInfo(Path.GetPathRoot(Host.Data)).AvailableFreeSpace, needed = RequiredSpace();
             if (free < needed) throw new IOException("HullCFD needs " + ProjectCopy.Format(needed) + " of free space on the drive of " + Host.Data + ". " + ProjectCopy.Format(free) + " is available.");
         }
+        private static bool Registered(EngineRecord r) { return Registrations().Any(x => Same(x.Id, r.RegistryId)); }
+        /// <summary>
+        /// The sign-in continuation that Prepare registers and ClearResume removes.
+        /// </summary>
+        private static string Continuation(string exe) { return Host.Quote(exe) + " --resume"; }
         internal static void ClearResume(string exe) {
-            using (var run = Registry.CurrentUser.OpenSubKey(RunKey, true)) if (run != null && Same(run.GetValue(ResumeName) as string, Host.Quote(exe) + " --resume")) run.DeleteValue(ResumeName);
+            using (var run = Registry.CurrentUser.OpenSubKey(RunKey, true)) if (run != null && Same(run.GetValue(ResumeName) as string, Continuation(exe))) run.DeleteValue(ResumeName);
         }
 
         private static Uri Source(string url) {
@@ -114,7 +119,7 @@ namespace HullCFD {
                 int code;
                 using (var enable = Process.Start(new ProcessStartInfo(Host.Self, "--enable-wsl " + Host.Quote(msi) + " " + Guid.NewGuid().ToString("N")) { UseShellExecute = true, Verb = "runas" })) { enable.WaitForExit(); code = enable.ExitCode; }
                 if (code == 3010) {
-                    using (var run = Registry.CurrentUser.CreateSubKey(RunKey)) run.SetValue(ResumeName, Host.Quote(Host.StableExe()) + " --resume");
+                    using (var run = Registry.CurrentUser.CreateSubKey(RunKey)) run.SetValue(ResumeName, Continuation(Host.StableExe()));
                     throw new WindowsRestartRequired();
                 }
                 if (code != 0) throw new IOException("Windows Subsystem for Linux could not be enabled (code " + code + ").");
@@ -168,7 +173,7 @@ namespace HullCFD {
             host.Stage(3, "Installing the private Ubuntu engine");
             EngineRecord r = File.Exists(RecordPath) ? Read() : new EngineRecord { Id = Guid.NewGuid().ToString("N"), Name = "MidaTia-ResistanceCFD" };
             r.Phase = "installing"; Host.Save(RecordPath, r);
-            if (r.RegistryId != null && Registrations().Any(x => Same(x.Id, r.RegistryId))) CheckRegistration(r);
+            if (Registered(r)) CheckRegistration(r);
             else {
                 Host.Plain(Folder); host.Run(Wsl, new[] { "--import", r.Name, Folder, Image, "--version", "2" }, 3600);
                 var added = Registrations().Where(x => Same(x.Name, r.Name)).ToList();
