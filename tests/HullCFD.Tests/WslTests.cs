@@ -5,15 +5,14 @@ using Xunit;
 namespace HullCFD.Tests {
     public class WslTests : Profile {
         [Fact]
-        public void MissingWslIsEnabledFromTheDownloadedPackageBeforeTheEngineIsTouched() {
+        public void MissingWslIsEnabledFromTheDownloadedPackageAndTheEngineInstalled() {
             File.Delete(Path.Combine(State, "installed"));
-            // Windows answers 3010 and Setup asks for a restart; here the elevated step's status
-            // arrives cut to 8 bits, so the stop is the code's other one.
-            Assert.ThrowsAny<IOException>(() => Program.Install(host, false));
-            string msi = Path.Combine(Engine.Cache, "Microsoft-WSL.msi");
-            Assert.Contains("msiexec.exe /i " + msi + " /qn /norestart", File.ReadAllText(Path.Combine(State, "calls.log")));
-            Assert.False(File.Exists(Engine.RecordPath));
             Program.Install(host, false);
+            string msi = Path.Combine(Engine.Cache, "Microsoft-WSL.msi"), calls = File.ReadAllText(Path.Combine(State, "calls.log"));
+            Assert.Equal(File.ReadAllBytes(Directory.GetFiles(Environment.GetEnvironmentVariable("HULLCFD_DOWNLOADS"), "*.msi")[0]), File.ReadAllBytes(msi));
+            Assert.Contains("msiexec.exe /i " + msi + " /qn /norestart", calls);
+            foreach (string feature in new[] { "Microsoft-Windows-Subsystem-Linux", "VirtualMachinePlatform" })
+                Assert.Contains("dism.exe /online /enable-feature /featurename:" + feature + " /all /norestart", calls);
             Assert.Equal("ready", Engine.Read().Phase);
         }
 
