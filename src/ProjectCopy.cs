@@ -229,8 +229,9 @@ namespace HullCFD {
             string value=FinalDirectory(directory);
             if(value.StartsWith(@"\\",StringComparison.Ordinal)) return Path.GetPathRoot(value);
             // Format 1 gives the volume GUID name, so one local volume gives the same value
-            // through any drive letter or mount point.
-            string physical=FinalDirectory(directory,1); int slash=physical.IndexOf('\\');
+            // through any drive letter or mount point. It is asked of the local path found above,
+            // as a handle opened through this machine's administrative share has no GUID name.
+            string physical=FinalDirectory(value,1); int slash=physical.IndexOf('\\');
             return slash<0 ? physical : physical.Substring(0,slash);
         }
         internal static bool IsGuestShare(string directory) {
