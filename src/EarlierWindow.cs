@@ -150,7 +150,7 @@ namespace HullCFD
                 DialogResult = DialogResult.OK;
             };
             // Closing is refused while a size check runs. The flag makes CheckSize discard its
-            // result, and the reader is asked to stop.
+            // result and close the window when the check ends, and the reader is asked to stop.
             FormClosing += delegate (object sender, FormClosingEventArgs args) {
                 if (!checking) return;
                 closing = true;
@@ -212,6 +212,7 @@ namespace HullCFD
             // Clearing the old estimate keeps proceed disabled until a new one arrives.
             estimate = null;
             RefreshChoice();
+            string failure = null;
             try {
                 var result = await Task.Run(() => EstimateCopy());
                 // The form is closing, so the result is discarded and no controls are updated.
@@ -219,11 +220,13 @@ namespace HullCFD
                 estimate = result;
             } catch (Exception error) {
                 if (closing) return;
-                summary.Text = error.Message;
+                failure = error.Message;
             } finally {
-                // Runs on success and failure alike, so the controls are always re-enabled.
+                // Runs on success and failure alike: a close asked for during the check is done
+                // now; otherwise the controls are re-enabled and a failure's message is shown.
                 checking = false;
-                RefreshChoice();
+                if (closing) Close();
+                else { RefreshChoice(); if (failure != null) summary.Text = failure; }
             }
         }
 
