@@ -175,7 +175,8 @@ namespace HullCFD {
       while(!gotUrl.WaitOne(250)&&!process.HasExited&&wait.Elapsed.TotalSeconds<75) {}
       if(address!=null) host.Step("Waiting for HullCFD to answer");
       while(address!=null&&!Ready(address)&&!process.HasExited&&wait.Elapsed.TotalSeconds<90) Thread.Sleep(200);
-      if(address==null||!Ready(address)) throw new IOException("The installed application did not answer its startup check. Open the setup log for details.");
+      // An instance that missed its check is stopped and released, as no session record will name it.
+      if(address==null||!Ready(address)){try{process.Kill();}catch(InvalidOperationException){}process.WaitForExit();process.Dispose();gotUrl.Dispose();throw new IOException("The installed application did not answer its startup check. Open the setup log for details.");}
       // Saved only after a successful health check, so Active can reuse this instance later.
       Host.Save(PathName,new SessionRecord{Id=r.Id,Release=r.Application,Url=address});
       if(browser){host.Step("Opening the HullCFD window");OpenBrowser(address);}
