@@ -10,7 +10,7 @@ namespace HullCFD
     {
         internal const string AppKey = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\MidaTia-HullCFD";
         internal static readonly string Root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), @"MidaTia\HullCFD");
-        private static readonly string Trial = Path.Combine(Root, "Compiled");
+        private static readonly string Compiled = Path.Combine(Root, "Compiled");
         private static readonly string[] RunNames = new[] { "MidaTiaHullCFDSetup", "!MidaTiaHullCFDSetup" };
         private const string RunKey = @"Software\Microsoft\Windows\CurrentVersion\RunOnce";
         private string appIdentity, configuredEngine, missingSource;
@@ -59,7 +59,7 @@ namespace HullCFD
             // never match.
             return System.Text.RegularExpressions.Regex.Matches(command ?? string.Empty, @"(?:^|\s)(?:""([^""]+)""|([^\s""]+))(?=\s|$)").Cast<System.Text.RegularExpressions.Match>().Select(m => m.Groups[1].Success ? m.Groups[1].Value : m.Groups[2].Value).Any(value => {
                 if (!Path.IsPathRooted(value)) return false;
-                try { string full = Path.GetFullPath(value); return Inside(full, Root) && !Inside(full, Trial); } catch (ArgumentException) { return false; } catch (NotSupportedException) { return false; }
+                try { string full = Path.GetFullPath(value); return Inside(full, Root) && !Inside(full, Compiled); } catch (ArgumentException) { return false; } catch (NotSupportedException) { return false; }
             });
         }
 
@@ -121,9 +121,9 @@ namespace HullCFD
             if (File.Exists(Root)) throw new IOException("The earlier installation path is occupied by a file.");
             // A Root holding only Compiled does not count as an earlier install, because Compiled
             // is always kept.
-            install.folder = Directory.Exists(Root) && (!Directory.Exists(Trial) || Children(Root).Any(p => !Engine.Same(p, Trial)));
+            install.folder = Directory.Exists(Root) && (!Directory.Exists(Compiled) || Children(Root).Any(p => !Engine.Same(p, Compiled)));
             var all = Engine.Registrations();
-            foreach (var r in all.Where(r => Inside(r.Path, Root) && !Inside(r.Path, Trial))) {
+            foreach (var r in all.Where(r => Inside(r.Path, Root) && !Inside(r.Path, Compiled))) {
                 string expected = Path.Combine(Root, "runtimes", r.Name);
                 // Anything inside Root that fails these checks throws instead of being skipped, so
                 // an unverified distribution is neither unregistered nor silently ignored. The
@@ -207,7 +207,7 @@ namespace HullCFD
         {
             foreach (string path in Children(folder))
             {
-                if (Engine.Same(path, Trial) || Reparse(path)) continue;
+                if (Engine.Same(path, Compiled) || Reparse(path)) continue;
                 if (Directory.Exists(path)) foreach (string disk in CheckDisks(path)) yield return disk;
                 else if (path.EndsWith(".vhdx", StringComparison.OrdinalIgnoreCase) || path.EndsWith(".vhd", StringComparison.OrdinalIgnoreCase)) yield return path;
             }
@@ -315,8 +315,8 @@ namespace HullCFD
             if (appIdentity != null && RegistryOwner() == appIdentity) Microsoft.Win32.Registry.CurrentUser.DeleteSubKey(AppKey, false);
             // Folder deletion waits until no registration outside Compiled remains under Root, so
             // a live distribution's disk is never deleted.
-            Host.Plain(Root); if (Engine.Registrations().Any(r => Inside(r.Path, Root) && !Inside(r.Path, Trial))) throw new IOException("A Linux registration still uses the earlier data folder.");
-            foreach (string child in Children(Root)) if (!Engine.Same(child, Trial)) DeleteEntry(child);
+            Host.Plain(Root); if (Engine.Registrations().Any(r => Inside(r.Path, Root) && !Inside(r.Path, Compiled))) throw new IOException("A Linux registration still uses the earlier data folder.");
+            foreach (string child in Children(Root)) if (!Engine.Same(child, Compiled)) DeleteEntry(child);
             if (Directory.Exists(Root) && Children(Root).Length == 0) Directory.Delete(Root);
             // The final scan must find nothing. A Root left holding only Compiled counts as not
             // found.
