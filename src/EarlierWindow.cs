@@ -230,7 +230,6 @@ namespace HullCFD
             }
         }
 
-        static void Report(string message) { }
         ProjectCopy EstimateCopy() { return earlier.Estimate(reader); }
     }
 }
