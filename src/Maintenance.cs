@@ -40,7 +40,7 @@ namespace HullCFD {
                     // Every record must be a core relationship (0), at least as long as its 8-byte
                     // header, and must end inside the buffer. Any malformed record yields 0,
                     // meaning the core count is unknown.
-                    if (size < 8 || size > (long)length - offset || Marshal.ReadInt32(buffer, cursor) != 0) return 0;
+                    if (size < 8 || size > length - offset || Marshal.ReadInt32(buffer, cursor) != 0) return 0;
                     offset += size; cores++;
                 }
                 // The result is capped at the logical processor count.
@@ -177,7 +177,7 @@ namespace HullCFD {
         internal static object Com(object target, string name, BindingFlags flag, params object[] args) { return target.GetType().InvokeMember(name, flag, null, target, args); }
         private static void Shortcut(string file, string exe, string previous, bool remove) {
             Host.Plain(file); if (remove && !File.Exists(file)) return;
-            var type = Type.GetTypeFromProgID("WScript.Shell", true); var shell = Activator.CreateInstance(type); object link = null;
+            var shell = Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell", true)); object link = null;
             try {
                 link = Com(shell, "CreateShortcut", BindingFlags.InvokeMethod, file);
                 string target = (string)Com(link, "TargetPath", BindingFlags.GetProperty);

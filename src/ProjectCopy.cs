@@ -242,7 +242,7 @@ namespace HullCFD {
             // Measured on the folder that will hold the ZIP. The first value is space available to
             // the calling user, so quotas count.
             if(!GetDiskFreeSpaceEx(Path.GetDirectoryName(path),out free,out total,out unused)) throw new IOException("The destination's free space could not be checked.");
-            return (long)Math.Min((ulong)long.MaxValue,free);
+            return (long)Math.Min(long.MaxValue,free);
         }
         internal static string Format(long n) {
             return n>=1024L*1024*1024 ? (n/1024.0/1024/1024).ToString("0.00")+" GiB" : n>=1024*1024 ? (n/1024.0/1024).ToString("0.0")+" MiB" : n.ToString("N0")+" bytes";
