@@ -1,6 +1,3 @@
-using System.Security;
-using System.Windows.Forms;
-
 namespace HullCFD {
     /// <summary>
     /// Plain data holder; nothing here validates or normalizes the three values.
