@@ -22,7 +22,7 @@ namespace HullCFD
 
         internal bool Found { get { return folder || Engines.Count > 0 || links.Count > 0 || runs.Count > 0 || appIdentity != null; } }
 
-        internal System.Collections.Generic.IEnumerable<string> RemovalLocations()
+        internal IEnumerable<string> RemovalLocations()
         {
             if (folder) yield return "Earlier Windows files in " + Root + " (the Compiled subfolder is kept)";
             foreach (var engine in Engines)
@@ -86,7 +86,7 @@ namespace HullCFD
             }
         }
 
-        private static string Value(System.Collections.Generic.IDictionary<string, object> data, string key)
+        private static string Value(IDictionary<string, object> data, string key)
         {
             object value; return data != null && data.TryGetValue(key, out value) ? value as string : null;
         }
@@ -97,14 +97,14 @@ namespace HullCFD
                 if (key == null) return null;
                 string json = key.GetValue("MidaTiaRegistration") as string;
                 if (string.IsNullOrEmpty(json)) return null;
-                var data = new JavaScriptSerializer().Deserialize<System.Collections.Generic.Dictionary<string, object>>(json);
+                var data = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(json);
                 // The key is accepted only with the expected schema, install_root, a 32-hex id and
                 // no subkeys.
                 if (Value(data, "schema") != "shipcfd.windows-registration/1" || !Engine.Same(Value(data, "install_root"), Root) ||
                     !System.Text.RegularExpressions.Regex.IsMatch(Value(data, "id") ?? string.Empty, "^[0-9a-f]{32}$") || key.GetSubKeyNames().Length != 0) return null;
                 string rec = Path.Combine(Root, "windows-registration.json");
                 if (File.Exists(rec)) {
-                    var durable = Host.Read<System.Collections.Generic.Dictionary<string, object>>(rec);
+                    var durable = Host.Read<Dictionary<string, object>>(rec);
                     // A disagreeing receipt throws instead of returning null, so the key is
                     // neither removed nor ignored.
                     if (Value(durable, "id") != Value(data, "id") || !Engine.Same(Value(durable, "install_root"), Root)) throw new IOException("The earlier Windows registration and its receipt disagree.");
@@ -134,7 +134,7 @@ namespace HullCFD
             }
             string record = Path.Combine(Root, "windows-installation.json");
             if (File.Exists(record)) {
-                var data = Host.Read<System.Collections.Generic.Dictionary<string, object>>(record); string name = Value(data, "distribution"), ws = Value(data, "workspace");
+                var data = Host.Read<Dictionary<string, object>>(record); string name = Value(data, "distribution"), ws = Value(data, "workspace");
                 var expected = install.Engines.FirstOrDefault(r => r.Name == name);
                 // This does not throw here. Inventory throws missingSource later, so removal
                 // without a project copy still works.

@@ -28,7 +28,7 @@ namespace HullCFD
         /// <summary>
         /// Default destination is the user's Documents folder until Change… picks another.
         /// </summary>
-        string folder = System.Environment.GetFolderPath(System.Environment.SpecialFolder.Personal);
+        string folder = Environment.GetFolderPath(Environment.SpecialFolder.Personal);
         string path;
 
         internal EarlierWindow(EarlierInstall plan, bool removeOnly)
@@ -36,9 +36,9 @@ namespace HullCFD
             earlier = plan;
             removingOnly = removeOnly;
             Text = removeOnly ? "Remove earlier Hull Resistance CFD" : "Earlier Hull Resistance CFD installation";
-            Font = new System.Drawing.Font("Segoe UI", 10F);
-            BackColor = System.Drawing.Color.White;
-            Icon = System.Drawing.Icon.ExtractAssociatedIcon(Host.Self);
+            Font = new Font("Segoe UI", 10F);
+            BackColor = Color.White;
+            Icon = Icon.ExtractAssociatedIcon(Host.Self);
             StartPosition = FormStartPosition.CenterParent;
             AutoScaleDimensions = new SizeF(96F, 96F);
             AutoScaleMode = AutoScaleMode.Dpi;
@@ -183,7 +183,7 @@ namespace HullCFD
                 return;
             }
             try {
-                if (string.IsNullOrEmpty(folder) || !System.IO.Directory.Exists(folder))
+                if (string.IsNullOrEmpty(folder) || !Directory.Exists(folder))
                     throw new IOException("Choose an existing destination folder.");
                 // Recomputed on every refresh, so the name follows the current folder.
                 path = ProjectCopy.AvailableName(folder);
