@@ -8,7 +8,7 @@ using System.Windows.Forms;
 
 namespace HullCFD {
 internal sealed class SetupWindow : Form {
-    static readonly Color Blue=Color.FromArgb(11,83,148),Red=Color.FromArgb(138,28,18),Green=Color.FromArgb(30,102,52);
+    internal static readonly Color Blue=Color.FromArgb(11,83,148),Red=Color.FromArgb(138,28,18),Green=Color.FromArgb(30,102,52);
     SetupInventory inventory;
     Host host;
     bool busy,restartPending,completed,showProgress,progressScrollQueued;

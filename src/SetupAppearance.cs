@@ -7,7 +7,6 @@ namespace HullCFD {
     /// The shared look of the Setup windows: banner, fonts, notice, footer and action buttons.
     /// </summary>
     internal static class SetupAppearance {
-        static readonly Color Blue = Color.FromArgb(11, 83, 148);
         /// <summary>
         /// Runs on Load, after DPI scaling: the form shrinks to the working area and stays on it.
         /// </summary>
@@ -18,7 +17,7 @@ namespace HullCFD {
         }
         internal static Control Banner(Form form, string text) {
             var banner = new Label { Name = "banner", Text = "MidaTia Hull Resistance CFD  " + text, AutoSize = true, Dock = DockStyle.Fill, Padding = new Padding(10, 8, 10, 8),
-                BackColor = SystemInformation.HighContrast ? SystemColors.Window : Blue, ForeColor = SystemInformation.HighContrast ? SystemColors.WindowText : Color.White };
+                BackColor = SystemInformation.HighContrast ? SystemColors.Window : SetupWindow.Blue, ForeColor = SystemInformation.HighContrast ? SystemColors.WindowText : Color.White };
             Style(form, banner, 1.15f, FontStyle.Bold);
             return banner;
         }
@@ -37,7 +36,7 @@ namespace HullCFD {
         internal static void ActionStyle(Button button, bool primary, Font font) {
             button.Font = primary ? font : null;
             button.UseVisualStyleBackColor = !primary || SystemInformation.HighContrast;
-            if (primary && !SystemInformation.HighContrast) { button.BackColor = Blue; button.ForeColor = Color.White; }
+            if (primary && !SystemInformation.HighContrast) { button.BackColor = SetupWindow.Blue; button.ForeColor = Color.White; }
             else { button.BackColor = SystemColors.Control; button.ForeColor = SystemColors.ControlText; }
         }
     }
